@@ -132,6 +132,15 @@ namespace FenviRa
             return true;
         }
 
+        /// <summary>
+        /// Window-state changes may arrive only once messages are pumped (Mono/X11), so this pumps
+        /// for at most two seconds until the state is reached.
+        /// </summary>
+        private static void Pump(Func<bool> reached)
+        {
+            for (int i = 0; i < 100 && !reached(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+        }
+
         internal static int Run()
         {
             string productRoot = AppDomain.CurrentDomain.BaseDirectory;
@@ -415,8 +424,10 @@ namespace FenviRa
                         "close hides same window and requests voice stop");
                     Check(!noticeForm.AnimationRunning, "hidden window stops visual animation");
                     noticeForm.Show(); noticeForm.WindowState = FormWindowState.Minimized;
+                    Pump(() => quietRequested);
                     Check(quietRequested, "minimize requests immediate silence");
                     noticeForm.Restore();
+                    Pump(() => noticeForm.WindowState == FormWindowState.Normal && noticeForm.AnimationRunning);
                     Check(noticeForm.WindowState == FormWindowState.Normal && noticeForm.Visible,
                         "tray restore can recover minimized window");
                     Check(noticeForm.AnimationRunning, "restored window resumes bounded animation");

@@ -469,9 +469,9 @@ namespace Lorlato.Updates
         private static int Main(string[] args)
         {
             bool check = false;
-            // The trailing backslash is trimmed so the comparison below matches the form returned
+            // The trailing separator is trimmed so the comparison below matches the form returned
             // by UpdateCore.Root.
-            string root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+            string root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             try
             {
                 // Only --check and --root <path> are accepted. Anything else, including --root
@@ -485,7 +485,7 @@ namespace Lorlato.Updates
                 root = UpdateCore.Root(root);
                 // The root must be this executable's own directory, compared without regard to
                 // case.
-                if (!String.Equals(root, Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                if (!String.Equals(root, Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("请从安装目录打开更新中心。");
                 bool created;
                 // One mutex and show event per root, so separate installations do not block each
