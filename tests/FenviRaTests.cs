@@ -31,10 +31,11 @@ public class FenviRaTests
         foreach(int period in new[]{15,60,240})
             Write(Path.Combine(root,"status",scope+"_"+period+".status"),"F9SS2",scope,symbol,period,period==15?plan:"",period==15&&plan!=""?"ACTIVE":"WAIT",1,"2500","2500.3",Now(),1);
     }
-    static void Event(string root,string scope,string symbol,string plan)
+    static string Event(string root,string scope,string symbol,string plan)
     {
-        long close=Now();string id=scope+"_15_"+(close-900)+"_L";
-        Write(Path.Combine(root,"events",id+".event"),"F9SA1",id,scope,symbol,15,1,plan,close-900,close,close,close,"2500","2490","2520","31","27","30","14",1);
+        long close=Now();string id=scope+"_15_"+(close-900)+"_L",path=Path.Combine(root,"events",id+".event");
+        Write(path,"F9SA1",id,scope,symbol,15,1,plan,close-900,close,close,close,"2500","2490","2520","31","27","30","14",1);
+        return path;
     }
 
     [Fact]
@@ -46,7 +47,10 @@ public class FenviRaTests
         using(var app=new FenviRa.AppContext(root,false))
         {
             Assert.True(Pump(()=>app.Form.AccessibleDescription.Contains("XAUUSD"),3000));
-            Event(root,"1_2","XAUUSD","P1");Chart(root,"1_2","XAUUSD","P1");
+            // An event file the writer has only begun is left for a later poll, not taken as bad.
+            string path=Event(root,"1_2","XAUUSD","P1");string whole=File.ReadAllText(path);
+            File.WriteAllBytes(path,new byte[0]);Chart(root,"1_2","XAUUSD","P1");Pump(()=>false,600);
+            File.WriteAllText(path,whole,Encoding.Unicode);
             Assert.True(Pump(()=>app.Form.Current!=null,3000));
             ReferenceView shown=app.Form.Current;
             Assert.Equal(new[]{2500d,2490d,2520d},new[]{shown.Signal.Entry,shown.Signal.Stop,shown.Signal.Target});

@@ -263,8 +263,11 @@ namespace FenviRa {
                 foreach (string path in Directory.GetFiles(Path.Combine(root, "events"), "*.event").OrderBy(File.GetLastWriteTimeUtc)) {
                     string fileId = Path.GetFileNameWithoutExtension(path);
                     if (!Protocol.IdPattern.IsMatch(fileId) || Seen.Contains(fileId)) continue;
-                    Signal signal;
-                    try { signal = Protocol.ParseSignal(Protocol.Read(path), File.GetLastWriteTimeUtc(path)); if (signal.Id != fileId) throw new FormatException("filename mismatch"); }
+                    Signal signal; string text;
+                    // Read fails on a file the writer has not finished (empty, odd-sized or cut in a
+                    // code unit), so it is left for the next poll instead of being judged.
+                    try { text = Protocol.Read(path); } catch (Exception) { continue; }
+                    try { signal = Protocol.ParseSignal(text, File.GetLastWriteTimeUtc(path)); if (signal.Id != fileId) throw new FormatException("filename mismatch"); }
                     catch (IOException) { continue; }
                     catch (Exception) { Rejected++; if (!Seen.Commit(fileId)) break; continue; }
                     if (followActiveChart && (!ActiveChartProtocol.Ready(CurrentChart, now) || signal.Scope != CurrentChart.Scope || signal.Symbol != CurrentChart.Symbol)) { if (Seen.Commit(fileId)) continue; break; }
