@@ -264,8 +264,8 @@ namespace FenviRa {
                     string fileId = Path.GetFileNameWithoutExtension(path);
                     if (!Protocol.IdPattern.IsMatch(fileId) || Seen.Contains(fileId)) continue;
                     Signal signal; string text;
-                    // Read fails on a file the writer has not finished (empty, odd-sized or cut in a
-                    // code unit), so it is left for the next poll instead of being judged.
+                    // Read fails on a file the writer has not finished (empty, odd-sized or cut inside a
+                    // character), so it is left for the next poll instead of being judged.
                     try { text = Protocol.Read(path); } catch (Exception) { continue; }
                     try { signal = Protocol.ParseSignal(text, File.GetLastWriteTimeUtc(path)); if (signal.Id != fileId) throw new FormatException("filename mismatch"); }
                     catch (IOException) { continue; }
